@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace VibeVac.Windows;
 

@@ -60,16 +60,19 @@ sealed class Scanner
 
         long bytes = 0;
         var children = new List<ScanNode>();
+        var outputs = new List<CleanupEntry>();
         foreach (var entry in entries)
         {
             if (entry.Attributes.HasFlag(FileAttributes.ReparsePoint)) continue;
-            if (entry is FileInfo file) bytes += file.Length;
-            else children.Add(Walk((DirectoryInfo)entry, category, known, findProjects && project?.Outputs.Contains(entry.Name) != true));
+            if (entry is FileInfo file) { bytes += file.Length; continue; }
+            var output = project?.Outputs.Contains(entry.Name) == true;
+            var child = Walk((DirectoryInfo)entry, category, known, findProjects && !output);
+            children.Add(child);
+            if (output) outputs.Add(Entry(child));
         }
         var node = new ScanNode(folder.Name, folder.FullName, bytes + children.Sum(child => child.Bytes), category, children.Count > 0 ? children : null, known);
         nodes[node.Path] = node;
 
-        var outputs = children.Where(child => project?.Outputs.Contains(child.Name) == true).Select(Entry).ToList();
         if (outputs.Count > 0)
             items.Add(new CleanupItem("project:" + node.Path, node.Name, project!.Note, "code", "safe", "project",
                 outputs.Sum(entry => entry.Bytes), outputs, true));

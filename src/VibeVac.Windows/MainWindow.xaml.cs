@@ -266,8 +266,7 @@ public sealed partial class MainWindow : Window
                                       "Pour quelle application ou quel outil VibeVac devrait-il pouvoir nettoyer les caches et autres fichiers ?")));
         var name = new TextBox { Header = L("App name", "Nom de l’application"), MaxLength = 120 };
         content.Children.Add(name);
-        var version = Environment.OSVersion.Version;
-        var osVersion = version.ToString(3);
+        var osVersion = Environment.OSVersion.Version.ToString(3);
         content.Children.Add(Wrapped(L("Operating system", "Système d’exploitation") + " · Windows (" + osVersion + ")"));
 
         CheckBox? attach = null;
@@ -495,10 +494,10 @@ public sealed partial class MainWindow : Window
             button.Foreground = new SolidColorBrush(Colors.White);
             button.Background = Brush(color);
         }
-        var label2 = entry.Title + " · " + FormatBytes(entry.Bytes);
+        var description = entry.Title + " · " + FormatBytes(entry.Bytes);
         var path = entry.Node?.Path;
-        AutomationProperties.SetName(button, label2);
-        ToolTipService.SetToolTip(button, path is null ? label2 : label2 + "\n" + path);
+        AutomationProperties.SetName(button, description);
+        ToolTipService.SetToolTip(button, path is null ? description : description + "\n" + path);
         if (entry.Node is { } node)
         {
             button.Click += (_, _) => OpenNodeFromTile(node, parent);

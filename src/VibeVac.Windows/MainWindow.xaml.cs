@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
 {
     private static readonly bool French = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "fr";
     private static readonly FontFamily TabularFont = new("Consolas");
-    private static readonly global::Windows.UI.Text.FontWeight SemiBold = new() { Weight = 600 };
+    private static readonly global::Windows.UI.Text.FontWeight SemiBold = Microsoft.UI.Text.FontWeights.SemiBold;
     private const uint SafeMapColor = 0x246747;
     private const uint ReviewMapColor = 0x805019;
     private const uint NeutralMapColor = 0x535262;
